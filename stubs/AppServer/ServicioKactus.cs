@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.ServiceModel;
 using KNmEcsriBD.ServiceReference;
 
 namespace KactusAppServer
@@ -31,10 +30,9 @@ namespace KactusAppServer
 		public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
 		{
 			// Un registro nulo en el delta es un registro que falla.
-			var fallidos = (Delta as object[] ?? new[] { Delta }).Where(r => r == null).ToArray();
-			ErrorCount = fallidos.Length;
+			ErrorCount = (Delta as object[] ?? new[] { Delta }).Count(r => r == null);
 			OwnerData = ProviderName;
-			return ErrorCount == 0 ? null : fallidos.Length + " registros con error en " + ProviderName;
+			return ErrorCount == 0 ? null : ErrorCount + " registros con error en " + ProviderName;
 		}
 
 		public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object[] Params, ref object OwnerData)

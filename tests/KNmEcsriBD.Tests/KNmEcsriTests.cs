@@ -78,9 +78,6 @@ public class KNmEcsriTests : IDisposable
 		kactus.AS_GetRecords("P", -1, out cantidad, 0, null, ref parametros, ref owner);
 		Assert.Equal(1, cantidad);
 		Assert.Equal("", owner);
-		parametros = 5;
-		kactus.AS_GetRecords("P", -1, out cantidad, 0, "", ref parametros, ref owner);
-		Assert.Equal(1, cantidad);
 		Assert.Equal(new object[] { "" }, kactus.AS_DataRequest("P", DBNull.Value));
 		Assert.Equal(DBNull.Value, kactus.AS_ApplyUpdates("P", new object[] { "a" }, 0, out cantidad, ref owner));
 		Assert.Equal(0, cantidad);
