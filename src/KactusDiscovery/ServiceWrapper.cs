@@ -2,14 +2,17 @@ using System.ServiceModel;
 
 namespace KactusDiscovery
 {
-	// Canal WCF net.tcp hacia el servicio valueB del servidor de aplicaciones valueA (host:puerto).
+	// Canal WCF net.tcp hacia el servicio valueB del servidor de aplicaciones valueA (host:puerto), cifrado con
+	// TLS: el servidor se identifica con su certificado y el usuario con ProgramLogin.
 	public class ServiceWrapper<T>
 	{
 		private ChannelFactory<T> factory;
 
 		public ServiceWrapper(string valueA, string valueB)
 		{
-			factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
+			var binding = new NetTcpBinding(SecurityMode.Transport);
+			binding.Security.Transport.ClientCredentialType = TcpClientCredentialType.None;
+			factory = new ChannelFactory<T>(binding,
 				new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
 			Channel = factory.CreateChannel();
 		}

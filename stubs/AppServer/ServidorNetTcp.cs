@@ -1,14 +1,18 @@
 // Stand-in: a small net.tcp listener for the stand-in Kactus application server. It speaks the
-// framing of a duplex session with the binary session encoder, and dispatches each message to the
-// session's ServicioKactus through the contract IKNmEcsriWCF.
+// framing of a duplex session with the binary session encoder over TLS (the ssl-tls upgrade), and
+// dispatches each message to the session's ServicioKactus through the contract IKNmEcsriWCF.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
@@ -22,6 +26,8 @@ namespace KactusAppServer
 		private const string Ns = "http://kactus";
 		private static readonly Type[] Conocidos = { typeof(object[]) };
 		private static readonly BufferManager Buffers = BufferManager.CreateBufferManager(0, int.MaxValue);
+		private const string Sujeto = "CN=Servidor de aplicaciones Kactus de prueba";
+		private static readonly Lazy<X509Certificate2> Certificado = new Lazy<X509Certificate2>(ObtenerCertificado);
 		private TcpListener listener;
 		private List<Socket> conexiones = new List<Socket>();
 
@@ -78,12 +84,29 @@ namespace KactusAppServer
 		{
 			try
 			{
-				using (var stream = new BufferedStream(new NetworkStream(socket, true)))
+				using (var conexion = new NetworkStream(socket, true))
 				{
+					Stream red = conexion;
+					var stream = new BufferedStream(red);
 					// Una conexión devuelta al pool del cliente empieza otra sesión con un nuevo preámbulo.
-					while (LeerPreambulo(stream))
+					int fin;
+					while ((fin = LeerPreambulo(stream)) >= 0)
 					{
-						socket.Send(new byte[] { 0x0B });
+						if (fin == 0x09)
+						{
+							// Pedido de paso a TLS: se acepta (0x0A) y el resto de la conexión va cifrado.
+							red.WriteByte(0x0A);
+							var ssl = new SslStream(red);
+							ssl.AuthenticateAsServer(Certificado.Value);
+							red = ssl;
+							stream = new BufferedStream(ssl);
+							continue;
+						}
+						if (!(red is SslStream))
+						{
+							return;
+						}
+						red.WriteByte(0x0B);
 						var encoder = new BinaryMessageEncodingBindingElement().CreateMessageEncoderFactory().CreateSessionEncoder();
 						var servicio = new ServicioKactus();
 						int registro;
@@ -96,14 +119,14 @@ namespace KactusAppServer
 							trama.WriteByte(0x06);
 							EscribirTamano(trama, salida.Count);
 							trama.Write(salida.Array, salida.Offset, salida.Count);
-							socket.Send(trama.ToArray());
+							red.Write(trama.ToArray());
 							Buffers.ReturnBuffer(salida.Array);
 						}
 						if (registro != 0x07)
 						{
 							return;
 						}
-						socket.Send(new byte[] { 0x07 });
+						red.WriteByte(0x07);
 					}
 				}
 			}
@@ -111,6 +134,9 @@ namespace KactusAppServer
 			{
 			}
 			catch (SocketException)
+			{
+			}
+			catch (AuthenticationException)
 			{
 			}
 			catch (ObjectDisposedException)
@@ -126,15 +152,16 @@ namespace KactusAppServer
 			}
 		}
 
-		// Lee los registros de versión, modo, via y codificación hasta el fin del preámbulo (0x0C).
-		private static bool LeerPreambulo(Stream stream)
+		// Lee los registros de versión, modo, via y codificación hasta el pedido de paso a TLS (0x09) o el fin
+		// del preámbulo (0x0C), y devuelve cuál de los dos llegó, o -1 si la conexión se cerró.
+		private static int LeerPreambulo(Stream stream)
 		{
 			while (true)
 			{
 				switch (stream.ReadByte())
 				{
 					case -1:
-						return false;
+						return -1;
 					case 0x00:
 						LeerBytes(stream, 2);
 						break;
@@ -146,11 +173,48 @@ namespace KactusAppServer
 					case 0x04:
 						LeerBytes(stream, LeerTamano(stream));
 						break;
+					case 0x09:
+						LeerBytes(stream, LeerTamano(stream));
+						return 0x09;
 					case 0x0C:
-						return true;
+						return 0x0C;
 					default:
 						throw new IOException("Registro de preámbulo no soportado");
 				}
+			}
+		}
+
+		// El certificado del servidor de prueba se crea una vez, queda en el almacén My del usuario y se agrega a
+		// su almacén Root, para que los clientes de esta máquina confíen en él.
+		private static X509Certificate2 ObtenerCertificado()
+		{
+			using (var my = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+			{
+				my.Open(OpenFlags.ReadWrite);
+				var certificado = my.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, Sujeto, false)
+					.FirstOrDefault(c => c.HasPrivateKey && c.NotAfter > DateTime.Now.AddDays(1));
+				if (certificado != null)
+				{
+					return certificado;
+				}
+				using (var rsa = RSA.Create(2048))
+				{
+					var pedido = new CertificateRequest(Sujeto, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+					var nombres = new SubjectAlternativeNameBuilder();
+					nombres.AddDnsName("localhost");
+					nombres.AddDnsName("127.0.0.1");
+					nombres.AddDnsName(Environment.MachineName);
+					nombres.AddIpAddress(IPAddress.Loopback);
+					pedido.CertificateExtensions.Add(nombres.Build());
+					certificado = pedido.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(5));
+				}
+				my.Add(certificado);
+				using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+				{
+					root.Open(OpenFlags.ReadWrite);
+					root.Add(X509CertificateLoader.LoadCertificate(certificado.RawData));
+				}
+				return certificado;
 			}
 		}
 
