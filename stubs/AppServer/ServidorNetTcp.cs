@@ -204,7 +204,6 @@ namespace KactusAppServer
 					nombres.AddDnsName("localhost");
 					nombres.AddDnsName("127.0.0.1");
 					nombres.AddDnsName(Environment.MachineName);
-					nombres.AddIpAddress(IPAddress.Loopback);
 					pedido.CertificateExtensions.Add(nombres.Build());
 					certificado = pedido.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(5));
 				}
