@@ -17,8 +17,8 @@ namespace KNmEcsriBD
 		private object g_data_in;
 		private object g_data_out;
 		private string g_Txterror;
-		private string g_valueA;
-		private string g_valueB;
+		private string g_direccion;
+		private string g_servicio;
 
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente"; 
 
@@ -29,18 +29,18 @@ namespace KNmEcsriBD
 	  
 		private void InicializaServer()
 		{
-			Set_Appserver(g_valueA,g_valueB);
+			Set_Appserver(g_direccion,g_servicio);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
             }
 		}
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string direccion, string servicio)
 		{
-			g_valueA = valueA;
-			g_valueB = valueB;
-            this.com = (new ServiceWrapper<IKNmEcsriWCF>(valueA, valueB)).Channel;
+			g_direccion = direccion;
+			g_servicio = servicio;
+            this.com = new ServiceWrapper<IKNmEcsriWCF>(direccion, servicio).Channel;
 		}
         private void OnChannelFaulted(object sender, System.EventArgs e)
         {
