@@ -292,11 +292,10 @@ namespace KNmEcsriBD
             try
             {
                 g_data_in = p_data_in;
-                object[] g_data_in1 = (object[])p_data_in;
-                object[] g_data_out1;
+                object[] data_out;
                 int r;
-                r = com.ProgramLogin(g_data_in1, out g_data_out1, out p_txtError);
-                p_data_out = g_data_out1;
+                r = com.ProgramLogin((object[])p_data_in, out data_out, out p_txtError);
+                p_data_out = data_out;
                 return r;
             }
             catch (FaultException excep)
@@ -363,9 +362,7 @@ namespace KNmEcsriBD
         {
             try
             {
-                DateTime g_date;
-                g_date = com.BuscarFechaServidor();
-                return g_date;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException excep)
             {
@@ -414,9 +411,8 @@ namespace KNmEcsriBD
         {
             try
             {
-                Object[] data_in = (Object[])pArrPrograma;
                 object[] data_out;
-                com.BuscarPathProgramaArreglo(data_in, pStParams, pStTipUsua, pStCodUsua, out data_out);
+                com.BuscarPathProgramaArreglo((Object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out data_out);
                 pDataOUT = data_out;
             }
             catch (FaultException excep)
@@ -441,11 +437,7 @@ namespace KNmEcsriBD
         {
             try
             {
-                Object[] data_in = (Object[])pDataIN;
-                int r;
-                r = com.GenerarRMT(data_in);
-
-                return r;
+                return com.GenerarRMT((Object[])pDataIN);
             }
             catch (FaultException excep)
             {
@@ -469,9 +461,7 @@ namespace KNmEcsriBD
         {
             try
             {
-                Object[] data_in = (Object[])pDataIN;
-
-                com.AsignaEmpresa(data_in);
+                com.AsignaEmpresa((Object[])pDataIN);
             }
             catch (FaultException excep)
             {
@@ -495,11 +485,10 @@ namespace KNmEcsriBD
         {
             try
             {
-                Object[] data_in = (Object[])pDataIN;
                 Object[] data_out;
                 int r;
 
-                r = com.EjecutarSQL(data_in, out data_out, out pStError);
+                r = com.EjecutarSQL((Object[])pDataIN, out data_out, out pStError);
                 pDataOUT = data_out;
                 return r;
             }
@@ -510,22 +499,20 @@ namespace KNmEcsriBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                Object[] data_in = (Object[])pDataIN;
                 Object[] data_out;
                 int r;
 
-                r = com.EjecutarSQL(data_in, out data_out, out pStError);
+                r = com.EjecutarSQL((Object[])pDataIN, out data_out, out pStError);
                 pDataOUT = data_out;
                 return r;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                Object[] data_in = (Object[])pDataIN;
                 Object[] data_out;
                 int r;
 
-                r = com.EjecutarSQL(data_in, out data_out, out pStError);
+                r = com.EjecutarSQL((Object[])pDataIN, out data_out, out pStError);
                 pDataOUT = data_out;
                 return r;
             }
@@ -544,7 +531,7 @@ namespace KNmEcsriBD
                     ((IClientChannel)com).Abort();
                     return;
                 }
-                ((ICommunicationObject)((IClientChannel)com)).Close();
+                ((IClientChannel)com).Close();
             }
         }
     }
